@@ -1,0 +1,4 @@
+namespace BelroMex.Network
+{
+    public delegate void ProcessRequest(HttpRequestArgs args);
+}

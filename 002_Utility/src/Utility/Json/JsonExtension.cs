@@ -1,0 +1,46 @@
+using System;
+
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+using JsonSerializer = System.Text.Json.JsonSerializer;
+using System.Reflection;
+using BelroMex.General;
+
+namespace BelroMex.Json
+{
+  public static class JsonExtension
+  {
+    public static JsonObject ToJson(this byte[] buffer)
+    {
+       return ((JsonObject)JsonNode.Parse(System.Text.Encoding.UTF8.GetString(buffer))) ?? new JsonObject();
+
+    }
+
+
+    public static void AddInstance(this JsonObject json, string propertyName, object instance)
+    {
+      var text = JsonSerializer.Serialize(instance);
+      JsonNode node = JsonNode.Parse(text);
+      json.Add(propertyName, node);
+    }
+
+    public static void AddInstance(this System.Text.Json.Nodes.JsonArray json, object instance)
+    {
+      var text = JsonSerializer.Serialize(instance);
+      JsonNode node = JsonNode.Parse(text);
+      json.Add(node);
+    }
+
+    public static T ToObject<T>(this JsonNode src) where T:class
+    {
+      return JsonSerializer.Deserialize<T>(src);
+    }
+
+    public static object GetValue(this JsonNode src, Type dataType)
+    {
+      var ev = typeof(JsonValue).GetMethod("GetValue");
+      return ev.Invoke(dataType, src, null);
+    }
+  }
+}
