@@ -9,11 +9,6 @@ using System.Collections.ObjectModel;
 
 namespace BelroMex.General;
 
-public enum ColumnDataType
-{
-  Unknown, IntType, DoubleType, DateType, StringType
-}
-
 public class ColumnMetaData
 {
   public ColumnDataType DataType { get; set; } = ColumnDataType.Unknown;
