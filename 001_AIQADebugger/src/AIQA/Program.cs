@@ -132,7 +132,7 @@ namespace AIQA
             if (dap.WaitForBreakpointHit(10*60))
             {
                 Console.WriteLine("Round 1");
-                var sc = await dap.GetStackTrace(ThreadId: 0, Levels: 5);
+                var sc = await dap.GetStackTrace(0, 5);
                 foreach (var stack in sc)
                 {
                     Console.WriteLine(stack);
@@ -147,7 +147,7 @@ namespace AIQA
 
 				Console.WriteLine("Round 2");
 
-				sc = await dap.GetStackTrace(ThreadId: 0, Levels: 5);
+				sc = await dap.GetStackTrace(0, 5);
 				foreach (var stack in sc)
                 {
                     Console.WriteLine(stack);

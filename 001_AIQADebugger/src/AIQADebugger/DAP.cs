@@ -93,7 +93,13 @@ namespace AIQA
 
 		private void ReadStandardInputInternal()
 		{
-			string text = mDebugger.StandardOutput.ReadLine() ?? "";
+			string? text = mDebugger.StandardOutput.ReadLine();
+			if (text == null)
+			{
+				// the adapter has ended.
+				IsRunning = false;
+				return;
+			}
 
 			// The DAP Protocol has two parts
 			// a block header and parts that we separated by
