@@ -64,8 +64,7 @@ namespace BelroMex.General
             mStreamReader.IsBackground  = true;
 
             Process.Exited              += OnExit;
-            if(process.HasExited == false)
-                mStreamReader.Start();
+            mStreamReader.Start();
         }
         ~ProcessBuffer()                                    { Dispose(false); }
 
@@ -148,7 +147,15 @@ namespace BelroMex.General
 
                 //  append it to our buffer
                 lock(mLocker)
+                {
+                    //  record each line break for ReadLine
+                    for(int i = 0; CaptureLineBreaks && i < read; i++)
+                        if(chars[i] == '\n')
+                            mLineBreaks.Enqueue(new LineBreakEvent(buffer.Length + i, buffer, buffer == mStdErrBuffer));
                     buffer.Append(chars, 0, read);
+                    if(mLineBreaks.Count > 0)
+                        mLineBreakEvent.Set();
+                }
 
                 readLines       = true;
             }
@@ -170,7 +177,7 @@ namespace BelroMex.General
                     {
                         LineBreakEvent  info    = mLineBreaks.Dequeue();
                         int             index   = (info.IsErrorBuffer) ? 0 : 1;
-                        int             start   = mLastReads[index]?.Position ?? 0;
+                        int             start   = (mLastReads[index]?.Position + 1) ?? 0;
 
                         //  update
                         mLastReads[index]       = info;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
@@ -9,7 +10,7 @@ namespace BelroMex.General
     public static class ProcessExtensions
     {
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool PeekNamedPipe(SafeFileHandle handle, IntPtr buffer, uint nBufferSize,
+        private static extern bool PeekNamedPipe(SafeHandle handle, IntPtr buffer, uint nBufferSize,
          IntPtr bytesRead, out uint bytesAvail, IntPtr bytesLeftThisMessage);
 
 
@@ -29,12 +30,13 @@ namespace BelroMex.General
         /// <param name="reader">Must be a StreamReader</param>
         public static uint GetBytesAvailable(this TextReader reader)
         {
-            FileStream? stream = ((reader as StreamReader)?.BaseStream as FileStream);
-            if(stream == null)
+            Stream? stream = (reader as StreamReader)?.BaseStream;
+            SafeHandle? handle = (stream as FileStream)?.SafeFileHandle ?? (SafeHandle?)(stream as AnonymousPipeClientStream)?.SafePipeHandle;
+            if(handle == null)
                 throw new ArgumentException("Reader must be a StreamReader that is connected to a base FileStream");
 
             uint ret ;
-            PeekNamedPipe(stream.SafeFileHandle, IntPtr.Zero, 0, IntPtr.Zero, out ret, IntPtr.Zero);
+            PeekNamedPipe(handle, IntPtr.Zero, 0, IntPtr.Zero, out ret, IntPtr.Zero);
             return ret;
         }
 

@@ -9,5 +9,6 @@ public static class ConsoleExtensions
 
   public static void CreateConsole()
   {
+    AllocConsole();
   }
 }
