@@ -1,0 +1,54 @@
+using System.Diagnostics;
+using BelroMex.General;
+using Xunit;
+
+public class ProcessTests
+{
+    [Fact]
+    public void CaptureGivesEachStreamsOutput()
+    {
+        using var buffer = new ProcessStartInfo("sh", "-c \"echo out; echo err >&2\"").StartProcessWithBufferCapture();
+        Assert.True(buffer.WaitForProcessExit(10000));
+        Assert.Equal("out\n", buffer.GetStdOut());
+        Assert.Equal("err\n", buffer.GetStdErr());
+    }
+
+    [Fact]
+    public void CaptureOfAProcessThatExitsAtOnceEnds()
+    {
+        for (int i = 0; i < 20; i++)
+        {
+            using var buffer = new ProcessStartInfo("echo", "done").StartProcessWithBufferCapture();
+            Assert.True(buffer.WaitForProcessExit(5000));
+            Assert.Equal("done\n", buffer.GetStdOut());
+        }
+    }
+
+    [Fact]
+    public async Task ReadLineReturnsEachLineInOrderThenNull()
+    {
+        using var buffer = new ProcessStartInfo("sh", "-c \"sleep 0.5; echo first; echo second; sleep 0.5; echo third >&2\"").StartProcessWithBufferCapture();
+        buffer.CaptureLineBreaks = true;
+
+        var first = await buffer.ReadLine(5000);
+        var second = await buffer.ReadLine(5000);
+        var third = await buffer.ReadLine(5000);
+
+        Assert.Equal(("first", StreamTypeID.StdOut), (first.Text, first.StreamType));
+        Assert.Equal(("second", StreamTypeID.StdOut), (second.Text, second.StreamType));
+        Assert.Equal(("third", StreamTypeID.StdErr), (third.Text, third.StreamType));
+        Assert.Null(await buffer.ReadLine(500));
+    }
+
+    [Fact]
+    public void GetBytesAvailableRefusesAReaderWithoutAPipe()
+    {
+        Assert.Throws<ArgumentException>(() => new StringReader("text").GetBytesAvailable());
+    }
+
+    [Fact]
+    public void CreateConsoleRuns()
+    {
+        ConsoleExtensions.CreateConsole();
+    }
+}
