@@ -1,0 +1,10 @@
+/// <summary>Paths of the stand-ins under stubs/, found from the test's output folder.</summary>
+static class Stubs
+{
+    public static readonly string Root = FindRoot(AppContext.BaseDirectory);
+
+    static string FindRoot(string folder) =>
+        File.Exists(Path.Combine(folder, "Solution.slnx")) ? folder : FindRoot(Path.GetDirectoryName(folder));
+
+    public static string Get(params string[] parts) => Path.Combine(Root, "stubs", Path.Combine(parts));
+}
