@@ -1,3 +1,6 @@
+// tests share the process's current folder, console and stand-in processes
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>Paths of the stand-ins under stubs/, found from the test's output folder.</summary>
 static class Stubs
 {
