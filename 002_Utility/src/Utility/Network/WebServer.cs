@@ -106,9 +106,7 @@ public class WebServer
     args.RegisteredHandler?.Invoke(args);
     this.Handler?.Invoke(args);
 
-    args.Context.Response.StatusCode = args.Status;
-    args.Context.Response.StatusDescription = args.StatusDescription;
-    args.Context.Response.ContentType = args.ResponseContentType;
+    args.SetResponseHeaders();
     args.Context.Response.OutputStream.Close();
   }
 
@@ -178,7 +176,16 @@ public class HttpRequestArgs
 
   public void Write(byte[] buffer)
   {
+    // the status and content type go out with the first bytes written
+    this.SetResponseHeaders();
     Context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+  }
+
+  internal void SetResponseHeaders()
+  {
+    Context.Response.StatusCode = this.Status;
+    Context.Response.StatusDescription = this.StatusDescription;
+    Context.Response.ContentType = this.ResponseContentType;
   }
 
   public string Path { get; private set; }
