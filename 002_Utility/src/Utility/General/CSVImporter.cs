@@ -62,6 +62,10 @@ public class ColumnMetaDataCollection : Collection<ColumnMetaData>
       {
         this[i].DataType = ColumnDataType.DateType;
       }
+      else
+      {
+        this[i].DataType = ColumnDataType.StringType;
+      }
     }
   }
 
