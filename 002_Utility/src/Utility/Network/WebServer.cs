@@ -90,7 +90,8 @@ public class WebServer
 
   private void ExecuteListenEx()
   {
-    var ctx = mListener.GetContext();
+    // the blocking GetContext can miss Stop on Linux and hang Shutdown; the async one completes
+    var ctx = mListener.GetContextAsync().GetAwaiter().GetResult();
     var args = new HttpRequestArgs(ctx, GetRegisteredPage(ctx));
 
     if(this.Handler != null || args.RegisteredHandler != null)
