@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -15,10 +14,7 @@ sealed class QAServer : IDisposable
 
     public QAServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
+        Address = $"http://127.0.0.1:{Stubs.FreePort()}/";
         mListener.Prefixes.Add(Address);
         mListener.Start();
         mSocket = Task.Run(async () => (await (await mListener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket);

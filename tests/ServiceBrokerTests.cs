@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using BelroMex.SqlServerServiceBroker;
 using Xunit;
 
@@ -11,10 +9,7 @@ public sealed class SqlServerStandIn : IDisposable
 
     public SqlServerStandIn()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Stubs.FreePort();
         mProcess = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{Stubs.Get("sqlserver", "sqlserver.py")} {port}") { RedirectStandardOutput = true });
         mProcess.StandardOutput.ReadLine();     // listening
         ConnectionString = $"Data Source=127.0.0.1,{port};User ID=sa;Password=stand-in;Encrypt=false";

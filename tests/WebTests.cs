@@ -1,7 +1,6 @@
 using System.Collections.Specialized;
 using System.Data;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using BelroMex.Network;
@@ -16,10 +15,7 @@ public sealed class TestWebServer : IDisposable
 
     public TestWebServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Stubs.FreePort();
         Server = new WebServer(port);
         Server.RegisterPageHandler("/Items.csv", args =>
         {
