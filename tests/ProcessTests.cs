@@ -25,10 +25,21 @@ public class ProcessTests
     }
 
     [Fact]
+    public void DisposeRightAfterTheProcessEndsWaitsForTheReader()
+    {
+        for (int i = 0; i < 10; i++)
+        {
+            var buffer = new ProcessStartInfo("true").StartProcessWithBufferCapture();
+            buffer.Process.WaitForExit();
+            buffer.Dispose();
+            Assert.True(buffer.WaitForProcessExit(0));
+        }
+    }
+
+    [Fact]
     public async Task ReadLineReturnsEachLineInOrderThenNull()
     {
-        using var buffer = new ProcessStartInfo("sh", "-c \"sleep 0.5; echo first; echo second; sleep 0.5; echo third >&2\"").StartProcessWithBufferCapture();
-        buffer.CaptureLineBreaks = true;
+        using var buffer = new ProcessStartInfo("sh", "-c \"echo first; echo second; sleep 0.5; echo third >&2\"").StartProcessWithBufferCapture();
 
         var first = await buffer.ReadLine(5000);
         var second = await buffer.ReadLine(5000);

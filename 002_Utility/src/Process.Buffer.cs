@@ -35,7 +35,7 @@ namespace BelroMex.General
         //  if <c>true</c>, then buffering is paused; no data is added to the StdOut or StdErr property
         public bool                     BufferingPaused     { get; set; }       = false;
         //  if <c>true</c>, line breaks will be captured and line breaks can be gathered with ReadLine
-        public bool                     CaptureLineBreaks   { get; set; }       = false;
+        public bool                     CaptureLineBreaks   { get; set; }       = true;
 
 
         //  tracks events that contain line breaks
@@ -83,7 +83,7 @@ namespace BelroMex.General
             if(disposing)
             {
                 //  stop the stream reader
-                if(IsRunning)
+                if(mStreamReader.IsAlive)
                 {
                     IsRunning   = false;
                     //  termination of the subject process should eventually happen via the mStreamReader which otherwise may be 
