@@ -53,6 +53,9 @@ public class DataTests
 
         Assert.Equal(5.0, "console.log('adding'); 2 + 3".EvalJS<double>(out var log));
         Assert.Equal("adding", log.Trim());
+        var writer = new StringWriter();
+        Assert.Equal(3.0, "console.log('to writer'); 3".EvalJS<double>(writer));
+        Assert.Equal("to writer", writer.ToString().Trim());
     }
 
     [Fact]

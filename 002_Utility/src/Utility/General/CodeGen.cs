@@ -153,7 +153,7 @@ public static class CodeGen
   public static T EvalJS<T>(this string expression, TextWriter output = null)
   {
     string log = null;
-    return expression.EvalJS<T>(out log, TextWriter.Null);
+    return expression.EvalJS<T>(out log, output ?? TextWriter.Null);
   }
 
   public static T EvalJS<T>(this string expression, out string log, TextWriter output = null)
