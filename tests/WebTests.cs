@@ -122,10 +122,10 @@ public class WebTests : IClassFixture<TestWebServer>
     public void UploadFileExSendsTheFileAndFieldsAsMultipart()
     {
         var answer = new WebClientEx().UploadFileEx(mWeb.Url("/echo"), Encoding.ASCII.GetBytes("file body"), "notes.txt",
-            new NameValueCollection { { "kind", "memo" } });
+            new NameValueCollection { { "kind", "{\"k\":1}" } });
         var body = (string)JsonNode.Parse(answer)["body"];
         Assert.Contains("name=\"file\"; filename=\"notes.txt\"\r\nContent-Type: application/octet-stream\r\n\r\nfile body\r\n", body);
-        Assert.Contains("name=\"kind\"\r\n\r\nmemo\r\n", body);
+        Assert.Contains("name=\"kind\"\r\n\r\n{\"k\":1}\r\n", body);
     }
 
     [Fact]

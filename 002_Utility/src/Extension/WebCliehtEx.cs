@@ -141,7 +141,7 @@ namespace WPFExtensionLibrary.General
             MemoryStream stream = new MemoryStream();
 
             stream.WriteLineString("--" + boundary);
-            stream.WriteLineString("Content-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"");
+            stream.WriteLineString("Content-Disposition: form-data; name=\"file\"; filename=\"{0}\"", fileName);
             stream.WriteLineString("Content-Type: " + overrideContentType);
             stream.WriteLineString();
 
@@ -155,9 +155,9 @@ namespace WPFExtensionLibrary.General
                 foreach (string keyName in data)
                 {
                     stream.WriteLineString("--" + boundary);
-                    stream.WriteLineString("Content-Disposition: form-data; name=\"" + keyName + "\"");
+                    stream.WriteLineString("Content-Disposition: form-data; name=\"{0}\"", keyName);
                     stream.WriteLineString();
-                    stream.WriteLineString(data[keyName]);
+                    stream.WriteLineString("{0}", data[keyName]);
                 }
             }
 
