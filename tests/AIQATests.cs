@@ -49,7 +49,8 @@ public class AIQATests
 
     static string NewFolder()
     {
-        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        // an accented letter in the paths the adapter sends back, two bytes in UTF-8
+        var folder = Path.Combine(Path.GetTempPath(), "Démo-" + Guid.NewGuid());
         Directory.CreateDirectory(folder);
         return folder;
     }

@@ -127,6 +127,11 @@ namespace AIQA
             Console.WriteLine("Attempting to attach");
             
             msg = dap.Attach(@"DebuggingTest.exe");
+            if (msg == null)
+            {
+                Console.WriteLine("DebuggingTest.exe is not running");
+                return;
+            }
             await dap.SendMessageAsync(msg);
 
             if (dap.WaitForBreakpointHit(10*60))
@@ -218,10 +223,10 @@ namespace AIQA
 			Console.ReadLine();
 
 			var screenshot = driver.GetScreenshot();
-			MemoryStream ms = new MemoryStream(screenshot.AsByteArray);
-			System.Drawing.Image image = System.Drawing.Image.FromStream(ms);
+			using MemoryStream ms = new MemoryStream(screenshot.AsByteArray);
+			using System.Drawing.Image image = System.Drawing.Image.FromStream(ms);
 
-			Bitmap target = new Bitmap(image.Width / 2, image.Height / 2);
+			using Bitmap target = new Bitmap(image.Width / 2, image.Height / 2);
 			// new Rectangle(x,y,width,height) '
 			using (Graphics g = Graphics.FromImage(target))
 			{

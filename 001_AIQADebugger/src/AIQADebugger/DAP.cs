@@ -35,6 +35,7 @@ namespace AIQA
 			ProcessStartInfo si = new ProcessStartInfo(pathAndNameOfVsdbg, "--interpreter=vscode");
 			si.RedirectStandardOutput = true;
 			si.RedirectStandardInput = true;
+			si.StandardOutputEncoding = new UTF8Encoding(false);
 			si.WorkingDirectory = Path.GetDirectoryName(VsDBG);
 			mDebugger = Process.Start(si);
 			mDebugReader = new Thread(ReadStandardInput);
@@ -127,9 +128,17 @@ namespace AIQA
 
 			if (mContentLength > 0)
 			{
-				var buffer = new char[mContentLength];
-				mDebugger.StandardOutput.ReadBlock(buffer, 0, buffer.Length);
-				var payload = new string(buffer);
+				// Content-Length counts the payload's UTF-8 bytes, not its characters.
+				var buffer = new StringBuilder();
+				for (int length = 0; length < mContentLength;)
+				{
+					int ch = mDebugger.StandardOutput.Read();
+					if (ch < 0)
+						break;
+					buffer.Append((char)ch);
+					length += ch < 0x80 ? 1 : ch < 0x800 || char.IsSurrogate((char)ch) ? 2 : 3;
+				}
+				var payload = buffer.ToString();
 
                 ret = (JsonObject) JsonNode.Parse(payload, null, new System.Text.Json.JsonDocumentOptions()) ?? ret;
                 var type = ((string)ret["type"])?.ToLower() ?? "";
@@ -157,8 +166,8 @@ namespace AIQA
 					Modules.Add(new DebuggerModule(evt));
 					break;
 				case "stopped":
-					IsDebuggeeStopped = true;
 					StoppedThreadId = (int?)evt["body"]?["threadId"] ?? -1;
+					IsDebuggeeStopped = true;
 					break;
 			}
 		}
@@ -264,6 +273,10 @@ namespace AIQA
 				}
 				catch
 				{
+				}
+				finally
+				{
+					p.Dispose();
 				}
 			}
 			return ret;

@@ -18,7 +18,7 @@ namespace AIQA
 			if (command != "stacktrace" || type != "response")
 				throw new ArgumentException("The supplied JSON is not a FrameResponse object");
 
-			var frames = (JsonArray)frameResponse["body"]["stackFrames"];
+			var frames = (JsonArray)frameResponse["body"]?["stackFrames"];
 			if (frames == null)
 			{
 				frames = new JsonArray();

@@ -54,7 +54,7 @@ namespace AIQA
 			else if (value is JsonObject)
 				mArguments.Add(name, (JsonObject)value);
 			else
-				mArguments.Add(name, value.ToString());
+				mArguments.Add(name, value?.ToString());
 		}
 
 		public byte[] ToDAPProtocol()
