@@ -12,6 +12,7 @@ public class GeneralTests
     {
         public string Text { get; set; }
         public int Count { get; set; }
+        public Dictionary<string, int> Tags { get; set; }
     }
 
     public class Address
@@ -77,6 +78,14 @@ public class GeneralTests
             Assert.True(locker.IsReadLockHeld);
         Assert.False(locker.IsReadLockHeld);
         Assert.Equal(new[] { "a", "c" }, dictionary.GetKeys(locker).OrderBy(k => k));
+
+        // a key that is present is written under the write lock too, so it waits for the readers
+        locker.EnterReadLock();
+        var set = Task.Run(() => dictionary.Set(locker, "a", 11));
+        Assert.False(set.Wait(300));
+        locker.ExitReadLock();
+        Assert.True(set.Wait(5000));
+        Assert.Equal(11, dictionary.Get(locker, "a"));
     }
 
     [Fact]
@@ -122,20 +131,35 @@ public class GeneralTests
         using (process = PerformanceMonitor.AllocateProcess("load", "loading \"data\""))
         {
             PerformanceMonitor.AllocateEvent("parse");
+            PerformanceMonitor.AllocateEvent("index");
             Thread.Sleep(20);
         }
-        var json = JsonNode.Parse(process.ToJson());
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        JsonNode json;
+        try
+        {
+            // a decimal comma stays out of the JSON
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            json = JsonNode.Parse(process.ToJson());
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal(("load", "loading \"data\""), ((string)json["primary"]["name"], (string)json["primary"]["description"]));
         Assert.True((double)json["primary"]["execTime"] >= 0.02);
         Assert.Equal(nameof(PerformanceEventsWriteJson), (string)json["primary"]["Frame"]["method"]);
-        Assert.Equal("parse", (string)json["children"][0]["name"]);
+        Assert.Equal(new[] { "parse", "index" }, json["children"].AsArray().Select(c => (string)c["name"]));
     }
 
     [Fact]
     public void SerializationRoundTrips()
     {
-        var copy = new Note { Text = "saved", Count = 3 }.Serialize().Deserialize<Note>();
-        Assert.Equal(("saved", 3), (copy.Text, copy.Count));
+        var copy = new Note { Text = "saved", Count = 3, Tags = new Dictionary<string, int> { ["k"] = 1 } }.Serialize().Deserialize<Note>();
+        Assert.Equal(("saved", 3, 1), (copy.Text, copy.Count, copy.Tags["k"]));
+
+        // bytes holding a type that Note does not hold are refused
+        Assert.Throws<System.Runtime.Serialization.SerializationException>(() => new DataTests.Point { X = 1 }.Serialize().Deserialize<Note>());
     }
 
     [Fact]
@@ -182,6 +206,33 @@ public class GeneralTests
     }
 
     [Fact]
+    public void ProcessEngineRestartedWhileBusyRunsOnOneThread()
+    {
+        var gate = new ManualResetEventSlim();
+        var entered = new ManualResetEventSlim();
+        var threads = new ConcurrentDictionary<int, bool>();
+        var engine = new ProcessEngine("restarted") { PollTime = TimeSpan.FromMilliseconds(20) };
+        engine.OnProcess = a =>
+        {
+            if (!gate.IsSet)
+            {
+                entered.Set();
+                gate.Wait();
+                return;
+            }
+            threads[Environment.CurrentManagedThreadId] = true;
+        };
+        engine.Start();
+        Assert.True(entered.Wait(5000));
+        engine.Stop();
+        engine.Start();
+        gate.Set();
+        Thread.Sleep(300);
+        engine.Stop();
+        Assert.Single(threads);
+    }
+
+    [Fact]
     public void QueueWorkersHandleEachItemOnce()
     {
         var queue = new ProcessEngineQueue<string>("queue");
@@ -195,6 +246,29 @@ public class GeneralTests
         SpinWait.SpinUntil(() => handled.Count >= items.Length, 10000);
         Thread.Sleep(100);
         Assert.Equal(items.OrderBy(i => i), handled.OrderBy(i => i));
+        queue.Stop();
+    }
+
+    [Fact]
+    public void QueueWorkersTakeABatchTogetherAndReportWhenBusy()
+    {
+        var queue = new ProcessEngineQueue<string>("batch");
+        var workers = new ProcessEngineQueueWorker<string>(queue);
+        var together = new CountdownEvent(3);
+        var release = new ManualResetEventSlim();
+        workers.AddHandler(3, item =>
+        {
+            together.Signal();
+            release.Wait(10000);
+        });
+        // pushed before the start, the three items reach the workers in one batch
+        foreach (var item in new[] { "a", "b", "c" })
+            queue.Push(item);
+        queue.Start();
+        Assert.True(together.Wait(5000));
+        Assert.Equal(3, workers.ActiveCount);
+        Assert.False(workers.HasAvailableWorkers);
+        release.Set();
         queue.Stop();
     }
 }

@@ -34,7 +34,8 @@ namespace BelroMex.General
         //  private
         private void Run()
         {
-            while(IsRunning)
+            //  a thread that Stop replaced ends, even when Start has run again meanwhile
+            while(IsRunning && mThread == Thread.CurrentThread)
             try
             {
                 bool received;
@@ -43,14 +44,19 @@ namespace BelroMex.General
                 else
                     received = mWaitHandle.WaitOne(PollTime);
                 //  stopped?
-                if(!IsRunning)
+                if(!IsRunning || mThread != Thread.CurrentThread)
+                {
+                    //  a wake-up taken from the restarted thread is handed on to it
+                    if(received && IsRunning)
+                        Fire();
                     return;
+                }
                 OnProcess?.Invoke(new ProcessExecuteArg(this, received));
             }
             catch(ThreadAbortException) { return; }                 //  nothing to do; 
             catch(Exception ex)         { ReportError(ex); }        //  report the error
         }
-        private void ReportError(Exception ex)
+        internal void ReportError(Exception ex)
         {
             try
             {

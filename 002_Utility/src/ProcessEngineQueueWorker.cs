@@ -45,6 +45,9 @@ namespace BelroMex.General
             {
                 if(mQueuedItems.Count > 0)
                     item = mQueuedItems.Dequeue();
+                //  items are left: wake another worker for them
+                if(mQueuedItems.Count > 0)
+                    mWaitHandle.Set();
             }
             return item;
         }
@@ -88,7 +91,7 @@ namespace BelroMex.General
         /// <summary>The number of active workers (currently processing an input item)</summary>
         public int                              ActiveCount         { get => mActiveCount; }
         /// <summary>Whether the worker can handle additional items</summary>
-        public bool                             HasAvailableWorkers { get => Engine.GetCount() + GetQueueCount() < WorkerCount; }
+        public bool                             HasAvailableWorkers { get => Engine.GetCount() + GetQueueCount() + mActiveCount < WorkerCount; }
 
         private void WorkerFree()
         {
@@ -122,9 +125,10 @@ namespace BelroMex.General
                         Interlocked.Increment(ref Owner.mActiveCount);
                         Handler(input);
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
-
+                        //  the item failed; report it as the engine reports its own errors
+                        Owner.Engine.ReportError(ex);
                     }
                     finally
                     {

@@ -21,20 +21,21 @@ namespace WPFExtensionLibrary.General
                     mWeakReference = null;
             }
 
-            public bool IsValid => mCallback != null && mWeakReference != null && mWeakReference.IsAlive;
+            //  a static method has no target to lose
+            public bool IsValid => mCallback != null && (mWeakReference == null ? mCallback.IsStatic : mWeakReference.IsAlive);
 
             public void Invoke(TArgs args)
             {
                 if(IsValid)
                 {
-                    object target = mWeakReference.Target;
+                    object target = mWeakReference?.Target;
                     mCallback.Invoke(target, new object[] { args });
                 }
             }
 
             public bool IsTheSame(CallbackInfo other)
             {
-                return mCallback == other.mCallback && mWeakReference.Target == other.mWeakReference.Target;
+                return mCallback == other.mCallback && mWeakReference?.Target == other.mWeakReference?.Target;
             }
         }
 

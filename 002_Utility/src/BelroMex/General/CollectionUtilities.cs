@@ -28,7 +28,11 @@ namespace WPFExtensionLibrary.General {
 
             locker.EnterWriteLock();
             try {
-               src[key] = ret;
+               // another thread may have stored one meanwhile
+               if (src.TryGetValue(key, out var stored))
+                  ret = stored;
+               else
+                  src[key] = ret;
             } finally {
                locker.ExitWriteLock();
             }
@@ -166,19 +170,12 @@ namespace WPFExtensionLibrary.General {
       /// <param name="key">Key to store the value</param>
       /// <param name="value">Value to store</param>
       public static void Set<TKey, TValue>(this IDictionary<TKey, TValue> src, ReaderWriterLockSlim locker, TKey key, TValue value) {
-         locker.EnterReadLock();
-         if (src.ContainsKey(key)) {
+         locker.EnterWriteLock();
+         try {
             src[key] = value;
-            locker.ExitReadLock();
-         } else {
-            locker.ExitReadLock();
-            locker.EnterWriteLock();
-            try {
-               src[key] = value;
-            }
-            finally {
-               locker.ExitWriteLock();
-            }
+         }
+         finally {
+            locker.ExitWriteLock();
          }
       }
 

@@ -70,7 +70,7 @@ namespace WPFExtensionLibrary.General {
          if (source is IEnumerable)
          {
             if (EnumerableProperty == null)
-               EnumerableProperty = ObjectProperty.FromIEnumerable(name?? "", type.Name, (IEnumerable)source, this);
+               EnumerableProperty = ObjectProperty.FromIEnumerable(name?? "", source.GetType().Name, (IEnumerable)source, this);
             Add(EnumerableProperty);
          }
 

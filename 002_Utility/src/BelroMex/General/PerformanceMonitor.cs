@@ -21,10 +21,10 @@ namespace WPFExtensionLibrary.General
          PerformanceEvent pe = new PerformanceEvent(name, description);
          pe.Frame = trace.GetFrame(0);
 
-         if (mCurrentEventOnThread != null)
-            mCurrentEventOnThread.Child = pe;
+         AppendToCurrent(pe);
 
-         mCurrentEventOnThread = pe;
+         // the first open process on the thread holds the events that follow
+         mCurrentEventOnThread ??= pe;
          return pe;
       }
 
@@ -36,10 +36,25 @@ namespace WPFExtensionLibrary.General
          pe.Frame = trace.GetFrame(0);
          pe.EndTime = DateTime.Now;
 
-         if (mCurrentEventOnThread != null)
-            mCurrentEventOnThread.Child = pe;
+         AppendToCurrent(pe);
 
          return pe;
+      }
+
+      /// <summary>
+      /// Appends the event to the end of the current process's chain of children; a closed process is no longer current.
+      /// </summary>
+      private static void AppendToCurrent(PerformanceEvent pe)
+      {
+         if (mCurrentEventOnThread != null && mCurrentEventOnThread.EndTime != DateTime.MinValue)
+            mCurrentEventOnThread = null;
+
+         var last = mCurrentEventOnThread;
+         while (last?.Child != null)
+            last = last.Child;
+
+         if (last != null)
+            last.Child = pe;
       }
    }
 
@@ -111,7 +126,7 @@ namespace WPFExtensionLibrary.General
 
       private string SingleChildJson()
       {
-         return string.Format("{{ 'name' : '{0}', 'description' : '{1}', 'execTime' : {2}, {3} }}", Escape(Name), Escape(Description), 
+         return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{{ 'name' : '{0}', 'description' : '{1}', 'execTime' : {2}, {3} }}", Escape(Name), Escape(Description), 
             Duration.TotalSeconds, FrameJson());
       }
 

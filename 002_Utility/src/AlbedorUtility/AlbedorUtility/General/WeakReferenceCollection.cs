@@ -54,6 +54,9 @@ namespace BelroMex.General
         /// <param name="item">Object to store</param>
         public void Add(TKey key, TItem item)
         {
+            //  a key whose item has been collected is free again
+            if (mLookup.TryGetValue(key, out var stale) && !stale.IsAlive)
+                mLookup.Remove(key);
             mLookup.Add(key, new WeakReference(item));
         }
 
@@ -99,8 +102,8 @@ namespace BelroMex.General
             if (mLookup.ContainsKey(key))
             {
                 WeakReference reference = mLookup[key];
-                if (reference.IsAlive)
-                    item = (TItem)reference.Target;
+                if (reference.Target is TItem target)      //  read once; it may be collected at any time
+                    item = target;
                 else
                 {
                     item = default;
