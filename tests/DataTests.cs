@@ -41,6 +41,15 @@ public class DataTests
     }
 
     [Fact]
+    public void CSVImporterMakesMixedColumnsStringAndNamesExtraFields()
+    {
+        var table = new CSVImporter().ConvertToDataTable(new StringReader("when,n\n2024-01-02,1\n5,2.5,extra\n"));
+        Assert.Equal(new[] { "when", "n", "col2" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+        Assert.Equal(new[] { typeof(string), typeof(double), typeof(string) }, table.Columns.Cast<DataColumn>().Select(c => c.DataType));
+        Assert.Equal(new object[] { "5", 2.5, "extra" }, table.Rows[1].ItemArray);
+    }
+
+    [Fact]
     public void CodeGenCompilesAndEvaluates()
     {
         var broken = "public class Broken { public int Get() { return \"text\"; } }".Compile();
@@ -56,6 +65,7 @@ public class DataTests
         var writer = new StringWriter();
         Assert.Equal(3.0, "console.log('to writer'); 3".EvalJS<double>(writer));
         Assert.Equal("to writer", writer.ToString().Trim());
+        Assert.Equal(3, "1 + 2".EvalJS<int>());
     }
 
     [Fact]
@@ -109,5 +119,9 @@ public class DataTests
         var list = new JsonArray();
         list.AddInstance(new Point { X = 6 });
         Assert.Equal((5, 6), ((int)json["point"]["X"], (int)list[0]["X"]));
+
+        // an empty body or an array gives an empty object
+        Assert.Empty(Array.Empty<byte>().ToJson());
+        Assert.Empty(Encoding.UTF8.GetBytes("[1,2]").ToJson());
     }
 }

@@ -50,15 +50,16 @@ public class ColumnMetaDataCollection : Collection<ColumnMetaData>
         continue;
       }
 
-      if (int.TryParse(values[i], out var iValue) && !this[i].DataType.In (ColumnDataType.DoubleType))
+      // a column holding values of two kinds (but whole and decimal numbers) becomes StringType
+      if (int.TryParse(values[i], out var iValue) && !this[i].DataType.In (ColumnDataType.DoubleType, ColumnDataType.DateType))
       {
         this[i].DataType = ColumnDataType.IntType;
       }
-      else if (double.TryParse(values[i], out var dValue))
+      else if (double.TryParse(values[i], out var dValue) && this[i].DataType != ColumnDataType.DateType)
       {
         this[i].DataType = ColumnDataType.DoubleType;
       }
-      else if (DateTime.TryParse(values[i], out var datetime))
+      else if (DateTime.TryParse(values[i], out var datetime) && this[i].DataType.In(ColumnDataType.Unknown, ColumnDataType.DateType))
       {
         this[i].DataType = ColumnDataType.DateType;
       }
@@ -116,7 +117,7 @@ public class CSVImporter
 
 
     if (this.ContainsHeaders)
-      this.Headers = GetColumnData(reader.ReadLine()).ToArray();
+      this.Headers = GetColumnData(reader.ReadLine() ?? "").ToArray();
 
     for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
     {
@@ -130,7 +131,7 @@ public class CSVImporter
     for (int i = 0; i < mMetaData.Count; i++)
     {
       var colName = $"col{i}";
-      if (Headers != null)
+      if (Headers != null && i < Headers.Length)
         colName = Headers[i];
 
       Type dataType = typeof(String);
@@ -142,7 +143,8 @@ public class CSVImporter
       }
 
       var col = dt.Columns.Add(colName, dataType);
-      col.AllowDBNull = mMetaData[i].HasNull;
+      // a row with fewer fields leaves the column empty
+      col.AllowDBNull = mMetaData[i].HasNull || mData.Any(row => row.Length <= i);
     }
 
     foreach (var row in mData)
@@ -156,6 +158,7 @@ public class CSVImporter
   {
     StringBuilder sb = new StringBuilder();
     bool isQuoteMode = false;
+    char previous = '\0';
 
     foreach (var ch in line)
     {
@@ -167,11 +170,15 @@ public class CSVImporter
       else if (ch == QuoteDelimerter)
       {
         isQuoteMode = !isQuoteMode;
+        // a doubled quote inside quotes stands for one quote
+        if (isQuoteMode && previous == QuoteDelimerter)
+          sb.Append(ch);
       }
       else
       {
         sb.Append(ch);
       }
+      previous = ch;
     }
 
     yield return sb.ToString();

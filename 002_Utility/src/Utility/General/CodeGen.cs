@@ -62,12 +62,13 @@ public static class CodeGen
 
     for (int i = 0; i < text.Length - 1; i++)
     {
-      if (text[i] == '\n')
+      if (text[i] == '\n' || text[i] == '\r')
       {
         yield return buf.ToString();
         buf.Clear();
 
-        if (text[i + 1] == '\r')
+        // a Windows line ends with "\r\n"
+        if (text[i] == '\r' && text[i + 1] == '\n')
           i++;
       }
       else
@@ -169,7 +170,8 @@ public static class CodeGen
     e.SetValue("Streamer", new Streamer());
 
     object result = e.Evaluate(expression).ToObject();
-    T ret = (T)result;
+    // script numbers are doubles; one asked for as another type is converted
+    T ret = result is T value ? value : (T)Convert.ChangeType(result, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
     log = console.GetConsoleStatements();
 
     return ret;

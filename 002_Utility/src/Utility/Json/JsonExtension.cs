@@ -13,7 +13,9 @@ namespace BelroMex.Json
   {
     public static JsonObject ToJson(this byte[] buffer)
     {
-       return ((JsonObject)JsonNode.Parse(System.Text.Encoding.UTF8.GetString(buffer))) ?? new JsonObject();
+       // an empty body, or one that is not an object, gives an empty object
+       var text = System.Text.Encoding.UTF8.GetString(buffer);
+       return (string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text) as JsonObject) ?? new JsonObject();
 
     }
 
