@@ -52,6 +52,15 @@ public class ProcessTests
     }
 
     [Fact]
+    public async Task ReadLineAfterGetStdOutGivesTheNextLine()
+    {
+        using var buffer = new ProcessStartInfo("sh", "-c \"echo one; sleep 0.5; echo two\"").StartProcessWithBufferCapture();
+        Assert.True(SpinWait.SpinUntil(() => buffer.StdOutHasDataWaiting, 5000));
+        Assert.Equal("one\n", buffer.GetStdOut());
+        Assert.Equal("two", (await buffer.ReadLine(5000))?.Text);
+    }
+
+    [Fact]
     public void GetBytesAvailableRefusesAReaderWithoutAPipe()
     {
         Assert.Throws<ArgumentException>(() => new StringReader("text").GetBytesAvailable());

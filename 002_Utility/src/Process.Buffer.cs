@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -171,10 +172,13 @@ namespace BelroMex.General
 
             ReadLineEvent?  ret = await Task.Run<ReadLineEvent?>(() =>
             {
-                if(mLineBreakEvent.WaitOne(timeOut))
+                while(mLineBreakEvent.WaitOne(timeOut))
                 {
                     lock(mLocker)
                     {
+                        //  another reader took the line break first; wait for the next one
+                        if(mLineBreaks.Count == 0)
+                            continue;
                         LineBreakEvent  info    = mLineBreaks.Dequeue();
                         int             index   = (info.IsErrorBuffer) ? 0 : 1;
                         int             start   = (mLastReads[index]?.Position + 1) ?? 0;
@@ -196,8 +200,7 @@ namespace BelroMex.General
                         return ret;
                     }
                 }
-                else
-                    return null;
+                return null;
             });
             return ret;
         }
@@ -210,6 +213,7 @@ namespace BelroMex.General
             {
                 ret     = mStdOutBuffer.ToString();
                 mStdOutBuffer.Clear();
+                ForgetLineBreaks(mStdOutBuffer);
                 StdOutHasDataWaiting    = false;
             }
             return ret ?? "";
@@ -221,9 +225,18 @@ namespace BelroMex.General
             {
                 ret     = mStdErrBuffer.ToString();
                 mStdErrBuffer.Clear();
+                ForgetLineBreaks(mStdErrBuffer);
                 StdErrHasDataWaiting    = false;
             }
             return ret ?? "";
+        }
+        //  the lines of a cleared buffer were taken with it; the next line starts at its beginning
+        private void ForgetLineBreaks(StringBuilder buffer)
+        {
+            mLineBreaks                 = new Queue<LineBreakEvent>(mLineBreaks.Where(info => info.Buffer != buffer));
+            mLastReads[(buffer == mStdErrBuffer) ? 0 : 1] = null;
+            if(mLineBreaks.Count == 0)
+                mLineBreakEvent.Reset();
         }
         public async Task<string> GetStdOutAsync()           { return await Task.Run(() => GetStdOut()); }
         public async Task<string> GetStdErrAsync()           { return await Task.Run(() => GetStdErr()); }
