@@ -40,16 +40,23 @@ namespace WPFExtensionLibrary.General
                 headers.Add(e.Header);
                 formats.Add(e.Format);
             }
-            sw.WriteLine(string.Join(",", headers));
+            sw.WriteLine(CsvLine(headers));
 
             var values = new object[mEntries.Count];
             foreach (var d in data)
             {
                 for (int i = 0; i < mEntries.Count; i++)
                     values[i] = mEntries[i].GetValue(d);
-                sw.WriteLine(string.Join(",", values));
+                sw.WriteLine(CsvLine(values));
             }
             return ToExcel(sw.ToString(), formats.ToArray());
+        }
+
+        //  one CSV line; a value holding a comma, quote or line break is quoted, its quotes doubled
+        internal static string CsvLine(IEnumerable values)
+        {
+            return string.Join(",", values.Cast<object>().Select(value => value?.ToString() ?? "").Select(text =>
+                text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\""));
         }
         private static dynamic mScript;
         private static Py.GILState mGilState;

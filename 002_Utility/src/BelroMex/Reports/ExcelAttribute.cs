@@ -45,7 +45,7 @@ namespace WPFExtensionLibrary.General {
             }
             first = false;
 
-            csv.WriteLine(string.Join(",", GetData(item)));
+            csv.WriteLine(ExcelExport.CsvLine(GetData(item)));
          }
 
          pythonScript.save_to_excel(csv.ToString(), outputFile, formats);
@@ -73,7 +73,7 @@ namespace WPFExtensionLibrary.General {
             }
          }
 
-         csv.WriteLine(string.Join(",", headers));
+         csv.WriteLine(ExcelExport.CsvLine(headers));
          return formats.ToArray();
       }
    }
