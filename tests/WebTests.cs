@@ -28,6 +28,13 @@ public sealed class TestWebServer : IDisposable
             args.ResponseContentType = "application/json";
             args.Write($"{{\"method\":\"{args.Request.HttpMethod}\",\"who\":\"{args.GetQueryValue("who")}\",\"body\":{JsonValue.Create(args.GetAllContentText()).ToJsonString()}}}");
         });
+        Server.RegisterPageHandler("/raw", args => args.Write(args.GetAllContentText()));
+        Server.RegisterPageHandler("/fails", args => throw new InvalidOperationException("handler failed"));
+        Server.RegisterPageHandler("/large", args =>
+        {
+            args.Status = 500;
+            WriteSized(args, new string('x', 100000));
+        });
         Server.RegisterPageHandler("/limited", args =>
         {
             // every other call is refused with 429
@@ -89,6 +96,23 @@ public class WebTests : IClassFixture<TestWebServer>
     }
 
     [Fact]
+    public async Task WebServerAnswersAFailedHandlerAndAMissingPage()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        Assert.Equal(HttpStatusCode.InternalServerError, (await http.GetAsync(mWeb.Url("/fails"))).StatusCode);
+
+        var bare = new WebServer(Stubs.FreePort());
+        try
+        {
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(bare.Address + "nowhere")).StatusCode);
+        }
+        finally
+        {
+            bare.Shutdown();
+        }
+    }
+
+    [Fact]
     public void ExecuteGivesTheBodyOrTheErrorWithItsBody()
     {
         var client = new WebClientEx();
@@ -106,8 +130,10 @@ public class WebTests : IClassFixture<TestWebServer>
     [Fact]
     public void ExecuteDeleteSendsDelete()
     {
-        var result = new WebClientEx().ExecuteDelete(c => c.DownloadString(mWeb.Url("/echo")));
+        var client = new WebClientEx();
+        var result = client.ExecuteDelete(c => c.DownloadString(mWeb.Url("/echo")));
         Assert.Equal("DELETE", (string)JsonNode.Parse(result.Result)["method"]);
+        Assert.Equal("GET", (string)JsonNode.Parse(client.DownloadString(mWeb.Url("/echo")))["method"]);
     }
 
     [Fact]
@@ -121,11 +147,10 @@ public class WebTests : IClassFixture<TestWebServer>
     [Fact]
     public void UploadFileExSendsTheFileAndFieldsAsMultipart()
     {
-        var answer = new WebClientEx().UploadFileEx(mWeb.Url("/echo"), Encoding.ASCII.GetBytes("file body"), "notes.txt",
-            new NameValueCollection { { "kind", "{\"k\":1}" } });
-        var body = (string)JsonNode.Parse(answer)["body"];
-        Assert.Contains("name=\"file\"; filename=\"notes.txt\"\r\nContent-Type: application/octet-stream\r\n\r\nfile body\r\n", body);
-        Assert.Contains("name=\"kind\"\r\n\r\n{\"k\":1}\r\n", body);
+        var body = new WebClientEx().UploadFileEx(mWeb.Url("/raw"), Encoding.ASCII.GetBytes("file body"), "notes-é.txt",
+            new NameValueCollection { { "kind", "{\"k\":\"ü\"}" } });
+        Assert.Contains("name=\"file\"; filename=\"notes-é.txt\"\r\nContent-Type: application/octet-stream\r\n\r\nfile body\r\n", body);
+        Assert.Contains("name=\"kind\"\r\n\r\n{\"k\":\"ü\"}\r\n", body);
     }
 
     [Fact]
@@ -148,8 +173,14 @@ public class WebTests : IClassFixture<TestWebServer>
     [Fact]
     public void ReadChunkedDataRetriesAfterTooManyRequests()
     {
-        var lines = new WebClientEx().ReadChunkedData(mWeb.Url("/limited"), new JsonObject { ["q"] = 1 }, 3, 10);
+        var client = new WebClientEx();
+        var lines = client.ReadChunkedData(mWeb.Url("/limited"), new JsonObject { ["q"] = 1 }, 3, 10);
         Assert.Equal(new[] { "line 1", "line 2" }, lines);
+        Assert.Equal("GET", (string)JsonNode.Parse(client.DownloadString(mWeb.Url("/echo")))["method"]);
+
+        // no server at all: the connection's own error
+        var refused = Assert.Throws<Exception>(() => client.ReadChunkedData($"http://127.0.0.1:{Stubs.FreePort()}/", new JsonObject(), 0));
+        Assert.IsType<WebException>(refused.InnerException);
     }
 
     [Fact]
@@ -163,7 +194,13 @@ public class WebTests : IClassFixture<TestWebServer>
         Assert.Equal(("POST", 1), ((string)post.JPayload["method"], (int)JsonNode.Parse((string)post.JPayload["body"])["n"]));
 
         var missing = client.RequestJson(mWeb.Url("/nowhere"), null);
-        Assert.Equal(404, ((WebException)missing.Error).GetHttpStatus());
+        Assert.Equal((404, 404), (missing.StatusCode, ((WebException)missing.Error).GetHttpStatus()));
         Assert.Equal("no page /nowhere", missing.Payload);
+
+        Assert.Equal(new string('x', 100000), client.RequestJson(mWeb.Url("/large"), null).Payload);
+
+        var refused = client.RequestJson($"http://127.0.0.1:{Stubs.FreePort()}/", null);
+        Assert.Equal(0, refused.StatusCode);
+        Assert.IsType<WebException>(refused.Error);
     }
 }

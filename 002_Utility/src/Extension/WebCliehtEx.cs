@@ -46,14 +46,16 @@ namespace WPFExtensionLibrary.General
 
         public WebResponse GetWebResponse(Uri address, string payload)
         {
-            return GetWebResponse(address, Encoding.ASCII.GetBytes(payload));
+            return GetWebResponse(address, Encoding.UTF8.GetBytes(payload));
         }
 
         public WebResponse GetWebResponse(Uri address, byte[] payload)
         {
+            var method = OverrideMethod;
             OverrideMethod = "POST";
 
             var request = GetWebRequest(address);
+            OverrideMethod = method;        //  only this request is a POST
 
             using (Stream stream = request.GetRequestStream())
             {                
@@ -69,9 +71,13 @@ namespace WPFExtensionLibrary.General
         public static ExecuteResult ExecuteDelete(this WebClient src, Func<WebClient, string> callback)
         {
             var wc = src as WebClientEx;
+            var method = wc?.OverrideMethod;
             if(wc != null)
                 wc.OverrideMethod = "DELETE";
-            return Execute(src, callback);
+            var result = Execute(src, callback);
+            if(wc != null)
+                wc.OverrideMethod = method;     //  only this call's requests are DELETEs
+            return result;
         }
 
         public static ExecuteResult Execute(this WebClient src, Func<WebClient, string> callback)
@@ -90,8 +96,8 @@ namespace WPFExtensionLibrary.General
                 }
                 else
                 {
-                    var reader = new StreamReader(ex.Response.GetResponseStream());
-                    result = new ExecuteResult(ex.Message + "\r\n" + reader.ReadToEnd(), ex);
+                    using (var reader = new StreamReader(ex.Response.GetResponseStream()))
+                        result = new ExecuteResult(ex.Message + "\r\n" + reader.ReadToEnd(), ex);
                 }
             }
 
@@ -111,12 +117,12 @@ namespace WPFExtensionLibrary.General
 
         public static string DownloadString(this WebClient src, string address)
         {
-            return Encoding.ASCII.GetString(src.DownloadData(address));
+            return Encoding.UTF8.GetString(src.DownloadData(address));
         }
 
         public static void WriteString(this MemoryStream stream, string text = "", params object[] data)
         {
-            var bytes = Encoding.ASCII.GetBytes(String.Format(text, data));
+            var bytes = Encoding.UTF8.GetBytes(String.Format(text, data));
 
             stream.Write(bytes, 0, bytes.Length);
         }
@@ -167,7 +173,7 @@ namespace WPFExtensionLibrary.General
             {
                 var result = src.UploadData(url, stream.ToArray());
 
-                return Encoding.ASCII.GetString(result);
+                return Encoding.UTF8.GetString(result);
             }
             catch(WebException ex)
             {

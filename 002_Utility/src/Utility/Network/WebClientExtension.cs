@@ -58,14 +58,16 @@ public static class WebClientExtension
       }
       catch (WebException wex)
       {
+        // released whether the body is read or not; a failure without a response has none
+        using var stream = wex.Response?.GetResponseStream();
         var errorMessage = "";
         var ex = wex.Message + "\r\n";
-        if (wex.Response.ContentLength > 0)
+        if (wex.Response?.ContentLength > 0)
         {
           var data = new byte[wex.Response.ContentLength];
-          var stream = wex.Response.GetResponseStream();
-          stream.Read(data, 0, data.Length);
-          errorMessage = Encoding.ASCII.GetString(data);
+          // a body larger than one read comes in several
+          var read = stream.ReadAtLeast(data, data.Length, throwOnEndOfStream: false);
+          errorMessage = Encoding.UTF8.GetString(data, 0, read);
           ex += errorMessage;
         }
 
@@ -124,6 +126,8 @@ public static class WebClientExtension
       }
       catch (WebException wex)
       {
+        // released whether the body is read or not; a failure without a response has none
+        using var stream = wex.Response?.GetResponseStream();
         var errorMessage = "";
 
         if (wex.GetHttpStatus() is (529 or 429) && retryCount > 0)
@@ -134,14 +138,14 @@ public static class WebClientExtension
           continue;
         }
 
-        if (wex.Response.ContentLength > 0)
+        if (wex.Response?.ContentLength > 0)
         {
           var data = new byte[wex.Response.ContentLength];
-          var stream = wex.Response.GetResponseStream();
-          stream.Read(data, 0, data.Length);
-          errorMessage = Encoding.ASCII.GetString(data);
+          // a body larger than one read comes in several
+          var read = stream.ReadAtLeast(data, data.Length, throwOnEndOfStream: false);
+          errorMessage = Encoding.UTF8.GetString(data, 0, read);
         }
-        responseValue = new((int)wex.Status, wex.Status.ToString(), errorMessage, wex.Response.Headers, error: wex);
+        responseValue = new(wex.GetHttpStatus(), wex.Status.ToString(), errorMessage, wex.Response?.Headers ?? EMPTY_HEADERS, error: wex);
       }
       break;
     }

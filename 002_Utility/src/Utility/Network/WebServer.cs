@@ -99,13 +99,29 @@ public class WebServer
       args.ResponseContentType = this.DefaultResponseContentType;
       Task.Run(() => this.DoProcessRequest(args));
     }
+    else
+    {
+      // no page handles the path
+      ctx.Response.StatusCode = 404;
+      ctx.Response.Close();
+    }
   }
 
   void DoProcessRequest(HttpRequestArgs args)
   {
     args.ResponseContentType = this.DefaultResponseContentType;
-    args.RegisteredHandler?.Invoke(args);
-    this.Handler?.Invoke(args);
+    try
+    {
+      args.RegisteredHandler?.Invoke(args);
+      this.Handler?.Invoke(args);
+    }
+    catch (Exception e)
+    {
+      // the request is still answered, as failed
+      Console.WriteLine($"Http Handler Error: {e}");
+      args.Status = 500;
+      args.StatusDescription = "Internal Server Error";
+    }
 
     args.SetResponseHeaders();
     args.Context.Response.OutputStream.Close();
@@ -124,6 +140,7 @@ public class HttpRequestArgs
   public Action<HttpRequestArgs> RegisteredHandler { get; private set; } = null;
 
   private byte[] mAllContent = null;
+  private bool mHeadersSent = false;
 
   public string ResponseContentType { get; set; } = "";
   public HttpRequestArgs(HttpListenerContext context, Action<HttpRequestArgs> handler)
@@ -162,12 +179,12 @@ public class HttpRequestArgs
   public string GetAllContentText()
   {
     var buffer = this.GetAllContent();
-    return System.Text.Encoding.ASCII.GetString(buffer ?? Array.Empty<byte>());
+    return System.Text.Encoding.UTF8.GetString(buffer ?? Array.Empty<byte>());
   }
 
   public void Write(string text)
   {
-    var buffer = System.Text.Encoding.ASCII.GetBytes(text);
+    var buffer = System.Text.Encoding.UTF8.GetBytes(text);
     this.Write(buffer);
   }
   public void WriteLine(string text)
@@ -184,6 +201,10 @@ public class HttpRequestArgs
 
   internal void SetResponseHeaders()
   {
+    // they went out with the first bytes written
+    if (mHeadersSent)
+      return;
+    mHeadersSent = true;
     Context.Response.StatusCode = this.Status;
     Context.Response.StatusDescription = this.StatusDescription;
     Context.Response.ContentType = this.ResponseContentType;
