@@ -147,6 +147,9 @@ namespace BelroMex.SqlServerServiceBroker
         {
             try
             {
+                //  a request read before RequestEvent is assigned waits for its handler
+                while (RequestEvent == null && !mIsStopped)
+                    Thread.Sleep(50);
                 RequestEvent?.Invoke(arg);
 
                 using (SqlConnection c = CreateConnection())
