@@ -127,6 +127,8 @@ public class CSVImporter
     this.mMetaData.CompletedUpdates();
 
     var dt = new DataTable();
+    // a column past a row's last field is empty in that row
+    var fewestFields = mData.Select(row => row.Length).DefaultIfEmpty(0).Min();
 
     for (int i = 0; i < mMetaData.Count; i++)
     {
@@ -143,8 +145,7 @@ public class CSVImporter
       }
 
       var col = dt.Columns.Add(colName, dataType);
-      // a row with fewer fields leaves the column empty
-      col.AllowDBNull = mMetaData[i].HasNull || mData.Any(row => row.Length <= i);
+      col.AllowDBNull = mMetaData[i].HasNull || i >= fewestFields;
     }
 
     foreach (var row in mData)
