@@ -26,7 +26,7 @@ namespace AIQA
 		bool mIsDebuggeeStopped = false;
 		ManualResetEvent mDebuggeeStoppedEvent = new ManualResetEvent(false);
 
-		public DebuggerModeleCollection Modules { get; private set; } = new DebuggerModeleCollection();
+		public DebuggerModuleCollection Modules { get; private set; } = new DebuggerModuleCollection();
 
 		public DAP(string pathAndNameOfVsdbg)
 		{
@@ -38,20 +38,20 @@ namespace AIQA
 			si.StandardOutputEncoding = new UTF8Encoding(false);
 			si.WorkingDirectory = Path.GetDirectoryName(VsDBG);
 			mDebugger = Process.Start(si);
-			mDebugReader = new Thread(ReadStandardInput);
+			mDebugReader = new Thread(ReadStandardOutput);
 			mDebugReader.Name = "DebuggerReader";
 			mDebugReader.IsBackground = true;
 			mDebugReader.Start();
 		}
 
-		private void ReadStandardInput(object obj)
+		private void ReadStandardOutput(object obj)
 		{
 			// Loop while we are running.
 			while (IsRunning)
 			{
 				try
 				{
-					ReadStandardInputInternal();
+					ReadStandardOutputInternal();
 				}
 				catch (ThreadAbortException)
 				{
@@ -92,7 +92,7 @@ namespace AIQA
 			return ret;
 		}
 
-		private void ReadStandardInputInternal()
+		private void ReadStandardOutputInternal()
 		{
 			string? text = mDebugger.StandardOutput.ReadLine();
 			if (text == null)
@@ -218,7 +218,7 @@ namespace AIQA
 			}
 			if (msg != null)
 			{
-				msg.SetReponse(response);
+				msg.SetResponse(response);
 			}
 		}
 

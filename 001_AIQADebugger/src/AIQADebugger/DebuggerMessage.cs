@@ -28,7 +28,7 @@ namespace AIQA
 
 		public JsonObject? Response { get; private set; } = null;
 
-		public void SetReponse(JsonObject response)
+		public void SetResponse(JsonObject response)
 		{
 			Response = response;
 			mEvent.Set();

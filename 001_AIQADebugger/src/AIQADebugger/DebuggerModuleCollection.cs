@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace AIQA
 {
-    public class DebuggerModeleCollection : IEnumerable<DebuggerModule>
+    public class DebuggerModuleCollection : IEnumerable<DebuggerModule>
     {
 		private List<DebuggerModule> mItems = new List<DebuggerModule>();
 
