@@ -81,15 +81,12 @@ namespace AIQA
 		public async Task<JsonObject> SendMessageAsync(DebuggerMessage message)
 		{
 			SendMessage(message);
-			var ret = await Task.Run<JsonObject>(() =>
+			return await Task.Run<JsonObject>(() =>
 			{
 				// Wait for the response to come in.
 				message.Waiter.WaitOne();
 				return message.Response;
 			});
-			// Ok, we should have our command, let's reset
-			// go ahead.
-			return ret;
 		}
 
 		private void ReadStandardOutputInternal()
@@ -109,7 +106,7 @@ namespace AIQA
 			if (text.Trim() == "")
 			{
 				// this is a seperator process payload.
-				JsonObject payloadReceived = ProcessInputPayloadBuffer();
+				ProcessInputPayloadBuffer();
 				mContentLength = 0;
 			}
 			else
@@ -369,8 +366,7 @@ namespace AIQA
 			raw.AddArgument("startFrame", startFrame);
 			raw.AddArgument("levels", levels);
 			var response = await SendMessageAsync(raw);
-			var ret = new DebuggeeStackFrameCollection(this, response);
-			return ret;
+			return new DebuggeeStackFrameCollection(this, response);
 		}
 
 		public async Task StepOver()
@@ -441,8 +437,7 @@ namespace AIQA
 
 		public DebuggerMessage ConfigurationDone()
 		{
-			var dm = new DebuggerMessage(mSequence++, "request", "configurationDone");
-			return dm;
+			return new DebuggerMessage(mSequence++, "request", "configurationDone");
 		}
 	}
 }

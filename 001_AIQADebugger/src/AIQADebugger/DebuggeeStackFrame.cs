@@ -65,8 +65,7 @@ namespace AIQA
 		public async Task<JsonObject> Eval(string expression)
 		{
 			var dm = Owner.Evaluate(expression, FrameID);
-			var ret = await Owner.SendMessageAsync(dm);
-			return ret;
+			return await Owner.SendMessageAsync(dm);
 		}
 
 

@@ -70,8 +70,7 @@ namespace AIQA
 			payloadLen = Encoding.UTF8.GetBytes("\r\n");
 			ret.Write(payloadLen, 0, payloadLen.Length);
 			ret.Write(payload, 0, payload.Length);
-			payloadLen = ret.ToArray();
-			return payloadLen;
+			return ret.ToArray();
 		}
 	}
 

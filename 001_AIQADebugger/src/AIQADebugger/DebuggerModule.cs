@@ -13,14 +13,14 @@ namespace AIQA
         public DebuggerModule(JsonObject evt)
         {
             ModuleJson = evt;
-			var evtjob = (((JsonObject)evt["body"])["module"]) as JsonObject;
-			if (evtjob != null)
+			var module = ((JsonObject)evt["body"])["module"] as JsonObject;
+			if (module != null)
 			{
 				IsValid = true;
-				Id = (string)evtjob["id"] ?? "";
-				Name = (string)evtjob["name"] ?? "";
-				Path = (string)evtjob["path"] ?? "";
-				SymbolsLoaded = ((string)evtjob["symbolStatus"] ?? "") == "Symbols Loaded.";
+				Id = (string)module["id"] ?? "";
+				Name = (string)module["name"] ?? "";
+				Path = (string)module["path"] ?? "";
+				SymbolsLoaded = ((string)module["symbolStatus"] ?? "") == "Symbols Loaded.";
 			}
 		}
 
