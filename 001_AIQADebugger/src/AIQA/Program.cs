@@ -110,7 +110,7 @@ namespace AIQA
 		}
 
 
-        private static async Task TestDebugAdapter2()
+        private static async Task TestNetcoredbg()
         {
             DAP dap = new DAP(@"D:\netcoredb\netcoredbg.exe");
 
@@ -178,7 +178,7 @@ namespace AIQA
 
             }
         }
-        private static async Task TestDebugAdapter()
+        private static async Task TestVsdbg()
         {
 			DAP dap = new DAP(@"D:\code\git\jdoe\TH5\.vsdbg2\vsdbg.exe");
 
@@ -208,7 +208,7 @@ namespace AIQA
 		}
 
 
-        private static void Test2()
+        private static void TestScreenshot()
 		{
 			ChromeOptions options = new ChromeOptions();
 			options.AddArgument("--disable-gpu");
