@@ -51,15 +51,15 @@ public class ColumnMetaDataCollection : Collection<ColumnMetaData>
       }
 
       // a column holding values of two kinds (but whole and decimal numbers) becomes StringType
-      if (int.TryParse(values[i], out var iValue) && !this[i].DataType.In (ColumnDataType.DoubleType, ColumnDataType.DateType))
+      if (int.TryParse(values[i], out _) && !this[i].DataType.In (ColumnDataType.DoubleType, ColumnDataType.DateType))
       {
         this[i].DataType = ColumnDataType.IntType;
       }
-      else if (double.TryParse(values[i], out var dValue) && this[i].DataType != ColumnDataType.DateType)
+      else if (double.TryParse(values[i], out _) && this[i].DataType != ColumnDataType.DateType)
       {
         this[i].DataType = ColumnDataType.DoubleType;
       }
-      else if (DateTime.TryParse(values[i], out var datetime) && this[i].DataType.In(ColumnDataType.Unknown, ColumnDataType.DateType))
+      else if (DateTime.TryParse(values[i], out _) && this[i].DataType.In(ColumnDataType.Unknown, ColumnDataType.DateType))
       {
         this[i].DataType = ColumnDataType.DateType;
       }
@@ -72,9 +72,9 @@ public class ColumnMetaDataCollection : Collection<ColumnMetaData>
 
   public void CompletedUpdates()
   {
-    foreach(var datatype in this)
-      if (datatype.DataType == ColumnDataType.Unknown)
-        datatype.DataType = ColumnDataType.StringType;
+    foreach(var column in this)
+      if (column.DataType == ColumnDataType.Unknown)
+        column.DataType = ColumnDataType.StringType;
   }
 
 }

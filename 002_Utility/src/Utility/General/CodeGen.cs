@@ -51,9 +51,7 @@ public static class CodeGen
     MemoryStream symbolsStream = new MemoryStream();
 
     var er = compilation.Emit(assemblyStream, symbolsStream);
-    CodeGenResult result = new CodeGenResult(er, assemblyStream);
-
-    return result;
+    return new CodeGenResult(er, assemblyStream);
   }
 
   static IEnumerable<string> ByLine(string text)
@@ -83,20 +81,20 @@ public static class CodeGen
 
   public static T Eval<T>(this String expression)
   {
-    string sbr_using = "";
+    string usings = "";
     string code = "";
 
     foreach (string line in ByLine(expression))
     {
       if (line.Trim().StartsWith("using") && line.Trim().EndsWith(";"))
-        sbr_using += line + "\r\n";
+        usings += line + "\r\n";
       else
         code += line + "\r\n";
     }
 
     var st = new StringWriter();
     st.WriteLine("using System;");
-    st.WriteLine(sbr_using);
+    st.WriteLine(usings);
     st.WriteLine("public class ABC {");
     st.WriteLine("public static " + typeof(T).FullName + " Eval() { return " + code + "; } ");
     st.WriteLine("}");
@@ -107,9 +105,7 @@ public static class CodeGen
     {
       var cls = result.GeneratedAssembly.GetType("ABC");
       var mi = cls.GetMethod("Eval");
-      var obj = mi.Invoke(null, null);
-      var outObj = (T)obj;
-      return outObj;
+      return (T)mi.Invoke(null, null);
     }
     else
       throw new Exception(result.ErrorMessage);
@@ -153,8 +149,7 @@ public static class CodeGen
 
   public static T EvalJS<T>(this string expression, TextWriter output = null)
   {
-    string log = null;
-    return expression.EvalJS<T>(out log, output ?? TextWriter.Null);
+    return expression.EvalJS<T>(out _, output ?? TextWriter.Null);
   }
 
   public static T EvalJS<T>(this string expression, out string log, TextWriter output = null)

@@ -43,8 +43,7 @@ public static class WebClientExtension
     var text = src.DownloadString(url);
     General.CSVImporter importer = new();
     importer.ContainsHeaders = includesHeader;
-    var tr = new StringReader(text);
-    return importer.ConvertToDataTable(tr);
+    return importer.ConvertToDataTable(new StringReader(text));
   }
 
   public static IEnumerable<string> ReadChunkedData(this WPFExtensionLibrary.General.WebClientEx src, string url, JsonObject payload, int retryCount = 5, int pauseTime = 2000)
@@ -61,28 +60,28 @@ public static class WebClientExtension
         // released whether the body is read or not; a failure without a response has none
         using var stream = wex.Response?.GetResponseStream();
         var errorMessage = "";
-        var ex = wex.Message + "\r\n";
+        var message = wex.Message + "\r\n";
         if (wex.Response?.ContentLength > 0)
         {
           var data = new byte[wex.Response.ContentLength];
           // a body larger than one read comes in several
           var read = stream.ReadAtLeast(data, data.Length, throwOnEndOfStream: false);
           errorMessage = Encoding.UTF8.GetString(data, 0, read);
-          ex += errorMessage;
+          message += errorMessage;
         }
 
         if (wex.GetHttpStatus() is (529 or 429) && retryCount > 0)
         {
           retryCount--;
           Console.WriteLine("**** GOT AN OVERLOAD MESSAGE Waiting {0:N0} seconds", pauseTime/1000);
-          Console.WriteLine("Waiting out {0}", ex);
+          Console.WriteLine("Waiting out {0}", message);
           Console.WriteLine();
           System.Threading.Thread.Sleep(pauseTime);
           pauseTime *= 2;
           continue;
         }
 
-        throw new Exception(ex, wex);
+        throw new Exception(message, wex);
       }
       break;
     }
@@ -91,9 +90,9 @@ public static class WebClientExtension
 
   private static IEnumerable<string> ReadChunkedDataInternal(this WPFExtensionLibrary.General.WebClientEx src, string url, JsonObject payload)
   {
-    var resp = src.GetWebResponse(url, payload.ToString());
-    using (var response = resp.GetResponseStream())
-    using (var reader = new StreamReader(response))
+    var response = src.GetWebResponse(url, payload.ToString());
+    using (var stream = response.GetResponseStream())
+    using (var reader = new StreamReader(stream))
     {
       string line = null;
       while ((line = reader.ReadLine()) != null)
