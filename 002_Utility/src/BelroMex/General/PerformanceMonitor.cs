@@ -136,9 +136,9 @@ namespace WPFExtensionLibrary.General
 
          sw.WriteLine("{ 'primary' : " + SingleChildJson() + ", 'children' : [");
          
-         var of = Child;
+         var child = Child;
          bool first = true;
-         for (; of != null; of = of.Child)
+         for (; child != null; child = child.Child)
          {
             if (first)
             {
@@ -149,7 +149,7 @@ namespace WPFExtensionLibrary.General
                sw.WriteLine(',');
 
 
-            sw.Write(of.SingleChildJson());
+            sw.Write(child.SingleChildJson());
          }
 
          sw.WriteLine();
